@@ -1,7 +1,7 @@
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoSwd;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using System;
 using System.Diagnostics;
 using System.Text;
@@ -22,7 +22,7 @@ namespace AlgoStmStm32U5
         public static uint CLKEN1_SET_ADDR => 0x4000D018;
         public static uint CLKEN1_SET_MSC => 0x20000;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         //----------------------------------------------------------------------------
         // * CLASS DECLARATION

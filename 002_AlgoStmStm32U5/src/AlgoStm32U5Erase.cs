@@ -2,7 +2,7 @@ using AlgoFoundation;
 using System;
 using System.Collections.ObjectModel;
 using AlgoPhy;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoStmStm32U5
 {
@@ -90,6 +90,6 @@ namespace AlgoStmStm32U5
             return null;
         }
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
     }
 }
