@@ -232,14 +232,14 @@ namespace AlgoSwdDesignStmStm32U5
             }
             for (uint i = 0; i < length; i++)
             {
-                status = _api.MBReadMemory(_mbBufferAddress + i);
-                buffer[offset + i] = (byte)(status);
+                var data = _api.MBReadMemory(_mbBufferAddress + i);
+                buffer[offset + i] = (byte)(data);
                 i++;
-                buffer[offset + i] = (byte)(status >> 8);
+                buffer[offset + i] = (byte)(data >> 8);
                 i++;
-                buffer[offset + i] = (byte)(status >> 16);
+                buffer[offset + i] = (byte)(data >> 16);
                 i++;
-                buffer[offset + i] = (byte)(status >> 24);
+                buffer[offset + i] = (byte)(data >> 24);
             }
 
             return status != 0;
@@ -558,7 +558,7 @@ namespace AlgoSwdDesignStmStm32U5
             _api.MBWriteMemory(expected, MbRegister.MB_PARAM_C, false);
             _api.MBWriteMemory(mask, MbRegister.MB_PARAM_D, false);
             _api.MBWriteMemory(maxRetries, MbRegister.MB_PARAM_E, false);
-            _api.MBWriteMemory(MbCommands.SWD_READ_MEMSET, MbRegister.MB_COMMAND_WORD, false);
+            _api.MBWriteMemory(MbCommands.SWD_COMPARE_CORE, MbRegister.MB_COMMAND_WORD, false);
             // The wait result is not used here. The data register is read after at most about 100
             // ms either way.
             for (var i = 0; i < 100; i++)

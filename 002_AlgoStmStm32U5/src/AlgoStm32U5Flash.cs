@@ -32,9 +32,9 @@ namespace AlgoStmStm32U5
         {
             // The write operation receives the chip data block so it can issue SWD transfers
             // through it; read, verify and blank check work from the parameters alone.
-            Operations.Add(new AlgoStm32U5WriteFlashMemory(api, parameters, swdStm32U5Data, pageSize));
+            Operations.Add(new AlgoStm32U5WriteFlashMemory(api, parameters, swdStm32U5Data, pageSize, memoryMapOffset));
             Operations.Add(new AlgoStm32U5ReadFlashMemory(api, parameters, pageSize, memoryMapOffset));
-            Operations.Add(new AlgoStm32U5VerifyFlashMemory(api, parameters, pageSize));
+            Operations.Add(new AlgoStm32U5VerifyFlashMemory(api, parameters, pageSize, memoryMapOffset));
             // Blank check goes into its own list rather than Operations, and it compares flash
             // against a buffer of 0xFF, the same erased value passed to the base constructor.
             BlankCheckOperation.Add(new AlgoStm32U5BlankCheckFlashMemory(api, parameters, pageSize));
@@ -53,17 +53,19 @@ namespace AlgoStmStm32U5
             private VhdlMB3_V03Api _api;
             private bool _enabled = true;
             private long _pageSize;
+            private long _memoryOffset;
 
 
             /// <summary>
             /// Default constructor.
             /// </summary>
-            public AlgoStm32U5WriteFlashMemory(VhdlMB3_V03Api api, AlgoStm32U5Parameters parameters, AlgoStm32U5Data swdStm32U5Data, long pageSize)
+            public AlgoStm32U5WriteFlashMemory(VhdlMB3_V03Api api, AlgoStm32U5Parameters parameters, AlgoStm32U5Data swdStm32U5Data, long pageSize, long memoryMapOffset)
             {
                 _params = parameters;
                 _api = api;
                 _swdData = swdStm32U5Data;
                 _pageSize = pageSize;
+                _memoryOffset = memoryMapOffset;
             }
 
             /// <summary>
@@ -79,11 +81,9 @@ namespace AlgoStmStm32U5
             /// </summary>
             public void BeginWrite(IMultiSlice slice)
             {
-                // The address is the slice index times the page size, with no region offset added,
-                // so it is relative to the start of this region. For example, slice 3 with
-                // 8192-byte pages gives 0x6000. The read operation instead adds the memory-map
-                // offset.
-                uint baseAddress = (uint)(slice.SliceOffset * SliceSize);
+                // The address is the memory-map offset plus the slice index times the page size.
+                // For example, slice 3 with 8192-byte pages at offset 0x08000000 gives 0x08006000.
+                uint baseAddress = (uint)(_memoryOffset + slice.SliceOffset * SliceSize);
                 uint length = (uint)slice.Length;
 
                 // This only starts the DMA block program, which is paced by FLASH_SR and FLASH_CR
@@ -103,7 +103,7 @@ namespace AlgoStmStm32U5
             {
                 // The address and length must match what BeginWrite used for the same slice, so
                 // that the wait covers the transfer that was started.
-                MbApiResponse response = _params.AlgoSwdDesign32U5.SWD_WaitBlockDma((uint)(slice.SliceOffset * SliceSize), (uint)slice.Length);
+                MbApiResponse response = _params.AlgoSwdDesign32U5.SWD_WaitBlockDma((uint)(_memoryOffset + slice.SliceOffset * SliceSize), (uint)slice.Length);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.UNKNOWN, response.ResponseString);
@@ -214,15 +214,17 @@ namespace AlgoStmStm32U5
             private VhdlMB3_V03Api _api;
             private bool _enabled = true;
             private long _pageSize;
+            private long _memoryOffset;
 
             /// <summary>
             /// Default constructor.
             /// </summary>
-            public AlgoStm32U5VerifyFlashMemory(VhdlMB3_V03Api api, AlgoStm32U5Parameters parameters, long pageSize)
+            public AlgoStm32U5VerifyFlashMemory(VhdlMB3_V03Api api, AlgoStm32U5Parameters parameters, long pageSize, long memoryMapOffset)
             {
                 _params = parameters;
                 _api = api;
                 _pageSize = pageSize;
+                _memoryOffset = memoryMapOffset;
             }
 
             /// <summary>
@@ -238,9 +240,9 @@ namespace AlgoStmStm32U5
             /// </summary>
             public void BeginWrite(IMultiSlice slice)
             {
-                // This uses the same region-relative addressing as the write, so verify checks
-                // exactly the bytes that BeginWrite programmed for this slice.
-                uint baseAddress = (uint)(slice.SliceOffset * SliceSize);
+                // This uses the same addressing as the write, so verify checks exactly the bytes
+                // that BeginWrite programmed for this slice.
+                uint baseAddress = (uint)(_memoryOffset + slice.SliceOffset * SliceSize);
                 uint length = (uint)slice.Length;
 
                 // This starts a compare of the slice against the device. A mismatch is reported by
@@ -257,7 +259,7 @@ namespace AlgoStmStm32U5
             /// </summary>
             public void EndWrite(IMultiSlice slice)
             {
-                MbApiResponse response = _params.AlgoSwdDesign32U5.SWD_WaitBlockDma((uint)(slice.SliceOffset * SliceSize), (uint)slice.Length);
+                MbApiResponse response = _params.AlgoSwdDesign32U5.SWD_WaitBlockDma((uint)(_memoryOffset + slice.SliceOffset * SliceSize), (uint)slice.Length);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.SWD_ERROR_WRITE, response.ResponseString);
@@ -395,8 +397,8 @@ namespace AlgoStmStm32U5
             }
 
             /// <summary>
-            /// This holds the running device address for reads. It is set in BeginRange and is
-            /// never advanced in Read, so every slice read uses the address of the range start.
+            /// This holds the running device address for reads. It is set in BeginRange and
+            /// advanced by each slice read.
             /// </summary>
             uint _readOffset;
 
@@ -412,6 +414,7 @@ namespace AlgoStmStm32U5
                 {
                     throw new ViperException(ErrorCodes.SWD_ERROR_READ, response.ResponseString);
                 }
+                _readOffset += (uint)dataSlice.Length;
             }
 
             /// <summary>
@@ -420,7 +423,7 @@ namespace AlgoStmStm32U5
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 Logger.Info("   DUT{0}  ****   Read - Flash  - Begin Range  ****", _params.DutId);
-                // The start address includes the memory-map offset, unlike write and verify. For
+                // The start address includes the memory-map offset, as in write and verify. For
                 // example, with offset 0x08000000, start slice 2 and 8192-byte slices, reading
                 // starts at 0x08004000.
                 _readOffset = (uint)(_memoryOffset + startSliceIndex * region.SliceSizeBytes);
