@@ -5,6 +5,15 @@ using ViperExceptions;
 // One test a job, run by the example's host as the programmer runs it.
 public class JobTests
 {
+    private static Host PoweredWithUniqueId()
+    {
+        var host = Setup.Powered();
+        host.Api.TargetWords[0x0BFA_0700] = 0x1122_3344;
+        host.Api.TargetWords[0x0BFA_0704] = 0x5566_7788;
+        host.Api.TargetWords[0x0BFA_0708] = 0x99AA_BBCC;
+        return host;
+    }
+
     [Fact]
     public void EmptySocketTestTellsAChipFromAnEmptySocket()
     {
@@ -15,10 +24,7 @@ public class JobTests
     [Fact]
     public void IdCheckPassesAndReadsTheUniqueId()
     {
-        var host = Setup.Powered();
-        host.Api.TargetWords[0x0BFA_0700] = 0x1122_3344;
-        host.Api.TargetWords[0x0BFA_0704] = 0x5566_7788;
-        host.Api.TargetWords[0x0BFA_0708] = 0x99AA_BBCC;
+        var host = PoweredWithUniqueId();
 
         ((IRun)host.Driver.PreRegionOperations[0]).Run();
 
@@ -90,10 +96,7 @@ public class JobTests
     [Fact]
     public void DeviceInfoRunsTheIdCheckAndReportsTheUniqueId()
     {
-        var host = Setup.Powered();
-        host.Api.TargetWords[0x0BFA_0700] = 0x1122_3344;
-        host.Api.TargetWords[0x0BFA_0704] = 0x5566_7788;
-        host.Api.TargetWords[0x0BFA_0708] = 0x99AA_BBCC;
+        var host = PoweredWithUniqueId();
 
         var queue = host.Driver.ConstructOperationQueue(ExecutionFlowType.PretestOnly, new[] { 0, 1 });
         Assert.Equal(new[] { DriverOperationType.Pre, DriverOperationType.GetDeviceInfo }, queue.Select(operation => operation.Type));
