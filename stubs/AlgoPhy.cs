@@ -140,7 +140,7 @@ namespace AlgoPhy
         /// <summary>
         /// A non-zero command word runs at once: the status word gets its result, the command word 0.
         /// </summary>
-        public void MBWriteMemory(uint value, uint address, bool debug)
+        public virtual void MBWriteMemory(uint value, uint address, bool debug)
         {
             _mbMemory[address] = value;
             if (address == 0x04 && value != 0)

@@ -39,6 +39,20 @@ public class LibraryTests
         var response = swd.SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, data, 0, 16);
         Assert.True(response.Fail);
         Assert.Contains("Address:0x20000004", response.ResponseString);
+
+        Assert.True(new AlgoSwdDesignStm32U5(new ProcessorStillComparing()).SWD_VerifyBlock(SwdCommand.SWD_AP_DRW_RD, data, 0, 16).Fail);
+    }
+
+    // Takes the block compare command but never finishes it: the status word stays busy.
+    private class ProcessorStillComparing : AlgoPhy.VhdlMB3_V03Api
+    {
+        public override void MBWriteMemory(uint value, uint address, bool debug)
+        {
+            if (address == 0x04 && value == 6)
+                base.MBWriteMemory(3, 0x00, debug);
+            else
+                base.MBWriteMemory(value, address, debug);
+        }
     }
 
     [Fact]

@@ -291,6 +291,12 @@ namespace AlgoSwdDesignStmStm32U5
                 }
                 Thread.Sleep(1);
             }
+            // A status above 1 after the loop means the compare did not finish in time.
+            if (status > 1)
+            {
+                ret.ResponseString = string.Format("Verify TimeOut Fail - Value:0x{0:X}", status);
+                ret.Fail = true;
+            }
             return ret;
         }
 
