@@ -76,9 +76,9 @@ namespace AlgoStmStm32U5
         public static uint FLASH_SEC_SR => (0x40022020 + 4);
         public static uint FLASH_CR => (0x40022028);
         /// <summary>
-        /// This evaluates to the same address as FLASH_SEC_SR.
+        /// The secure control register sits 4 bytes above the non-secure one.
         /// </summary>
-        public static uint FLASH_SECCR => (0x40022020 + 4);
+        public static uint FLASH_SECCR => (0x40022028 + 4);
         public static uint FLASH_OPTR => (0x40022040);
         public static uint FLASH_WRP1AR => (0x40022058);
         public static uint FLASH_WRP1BR => (0x4002205C);
