@@ -58,8 +58,8 @@ namespace AlgoStmStm32U5
             //Next, we need to perform an initial handshake with the byte code.
             HandshakeWithMbCodeAtStartup();
 
-            // Writing 4 to word 0 after the handshake is followed by a 10 ms pause before the SWD
-            // connect, which gives the byte code time to act.
+            // Writing 0 to the command word (4) after the handshake is followed by a 10 ms pause
+            // before the SWD connect, which gives the byte code time to act.
             _api.MBWriteMemory(0, 4, false);
             Thread.Sleep(10);
 
