@@ -6,6 +6,7 @@ using ViperExceptions;
 using AlgoFoundation;
 using AlgoPhy;
 using DataIO.Viper.DriverInterface.Driver;
+using static AlgoSwdDesignStmStm32U5.AlgoSwdDesignStm32U5;
 
 namespace AlgoStmStm32U5
 {
@@ -58,9 +59,9 @@ namespace AlgoStmStm32U5
             //Next, we need to perform an initial handshake with the byte code.
             HandshakeWithMbCodeAtStartup();
 
-            // Writing 0 to the command word (4) after the handshake is followed by a 10 ms pause
+            // Writing 0 to the command word after the handshake is followed by a 10 ms pause
             // before the SWD connect, which gives the byte code time to act.
-            _api.MBWriteMemory(0, 4, false);
+            _api.MBWriteMemory(0, MbRegister.MB_COMMAND_WORD, false);
             Thread.Sleep(10);
 
             // ConnectSwd and EnterDebugMode return true on failure.
@@ -127,37 +128,37 @@ namespace AlgoStmStm32U5
         /// </summary>
         private void HandshakeWithMbCodeAtStartup()
         {
-            // This first read at word 16 is overwritten before it is tested.
-            uint val = _api.MBReadMemory(16, false);
+            // This first read of the data word is overwritten before it is tested.
+            uint val = _api.MBReadMemory(MbRegister.MB_DATA, false);
 
             for (int trys = 0; trys < 10; trys++)
             {
-                val = _api.MBReadMemory(0, false);
-                if (val == 0x1200_55AA)
+                val = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (val == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
 
-            if (val != 0x1200_55AA)
+            if (val != MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.MbByteCode, " MB - ByteCode did not start up. ");
             }
             // Writing command 15 is sent only after the start-up signature is seen. The reply is
-            // then awaited on the same word 0.
-            _api.MBWriteMemory(15, 4, false);
+            // then awaited on the same status word.
+            _api.MBWriteMemory(15, MbRegister.MB_COMMAND_WORD, false);
 
             // Read until the response.
             for (int trys = 0; trys < 10; trys++)
             {
-                val = _api.MBReadMemory(0, false);
-                if (val == 0x6700_AA55)
+                val = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (val == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
 
-            if (val != 0x6700_AA55)
+            if (val != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.MbByteCode, " MB - ByteCode did not react to first initial handshake. ");
             }
