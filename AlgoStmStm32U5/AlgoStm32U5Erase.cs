@@ -37,12 +37,12 @@ namespace AlgoStmStm32U5
 
             // Erase status is polled with a large retry count; a timeout raises an erase error
             // rather than returning.
-            if (_params.AlgoSwdDesign32U5.SWD_CompareMemSet(Stm32U5Registers.FLASH_SR, 1, Stm32U5RegisterValues.FLASH_SR_MSK, 100000))
+            if (_params.AlgoSwdDesign32U5.SWD_CompareMemSet(Stm32U5Registers.FLASH_SR, Stm32U5RegisterValues.FLASH_SR_EOP, Stm32U5RegisterValues.FLASH_SR_MSK, 100000))
                 throw new ViperExceptions.ViperException(ErrorCodes.EraseError, " Exceeded Erase Main Array timeout ... ");
 
             // val is still 0 here, so this writes 0 to FLASH_CR.
             _params.AlgoSwdDesign32U5.SWD_WriteMemSet(Stm32U5Registers.FLASH_CR, (val & 0xFEFFFFFB));
-            _params.AlgoSwdDesign32U5.SWD_WriteMemSet(Stm32U5Registers.FLASH_SR, 1);          // clear flash_sr
+            _params.AlgoSwdDesign32U5.SWD_WriteMemSet(Stm32U5Registers.FLASH_SR, Stm32U5RegisterValues.FLASH_SR_EOP);          // clear flash_sr
         }
 
         public bool Validate(Collection<DriverValidationError> errors)
