@@ -100,9 +100,9 @@ namespace AlgoStmStm32U5
             // With 1024-byte pages, 2048 pages make 2 MB for each bank, and the two banks together
             // give the 4 MB in MemorySize.
             NumUserPages = 2048L;
-            McuId = (uint)ArmMcuId.STM32U59X_5AX;
-            McuFlashSize = (uint)FlashSize.FLASH_SIZE_4096K;
-            McuPackageData = (uint)PackageInfo.TFBGA216_DSI_SMPS;
+            McuId = ArmMcuId.STM32U59X_5AX;
+            McuFlashSize = FlashSize.FLASH_SIZE_4096K;
+            McuPackageData = PackageInfo.TFBGA216_DSI_SMPS;
 
             // This must run after DeviceId, Version, AlgoTypeVersion and AlgoFlavor are set,
             // because the driver ID is derived from all four.
