@@ -462,13 +462,13 @@ namespace AlgoSwdDesignStmStm32U5
             _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH, false);
             for (var i = 0u; i < length; i += 4u)
             {
-                status = buffer[offset + i];
-                status += (uint)buffer[offset + i + 1] << 8;
-                status += (uint)buffer[offset + i + 2] << 16;
-                status += (uint)buffer[offset + i + 3] << 24;
+                uint value = buffer[offset + i];
+                value += (uint)buffer[offset + i + 1] << 8;
+                value += (uint)buffer[offset + i + 2] << 16;
+                value += (uint)buffer[offset + i + 3] << 24;
                 // The word at byte index i is staged at 0x3000 + i, so the staging addresses step
                 // by 4: 0x3000, 0x3004 and so on.
-                _api.MBWriteMemory(status, 0x3000u + i, false);
+                _api.MBWriteMemory(value, 0x3000u + i, false);
             }
             _api.MBWriteMemory(writeDouble ? MbCommands.SWD_WRITE_BLK_DBL : MbCommands.SWD_WRITE_BLK, MbRegister.MB_COMMAND_WORD, false);
 
