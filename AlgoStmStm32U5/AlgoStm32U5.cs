@@ -181,13 +181,13 @@ namespace AlgoStmStm32U5
             EraseOperation = new AlgoStm32U5Erase(FpgaApiMb3V03, Stm32U5Parameters, Stm32U5Data);
 
             // Flash Region
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> regionFeature = new Dictionary<string, string>();
             // Both banks share this dictionary, so a change to it affects both regions.
-            dictionary.Add("MaxDmaTransferSize", "1048576");
-            McuFlashBank1 = new AlgoStm32U5Flash("Main memory Bank 1", Stm32U5Parameters.FlashStartAddress, NumUserPages, PageSize, dictionary, FpgaApiMb3V03, Stm32U5Parameters, Stm32U5Data);
+            regionFeature.Add("MaxDmaTransferSize", "1048576");
+            McuFlashBank1 = new AlgoStm32U5Flash("Main memory Bank 1", Stm32U5Parameters.FlashStartAddress, NumUserPages, PageSize, regionFeature, FpgaApiMb3V03, Stm32U5Parameters, Stm32U5Data);
             MemoryRegions.Add(McuFlashBank1);
 
-            McuFlashBank2 = new AlgoStm32U5Flash("Main memory Bank 2", Stm32U5Parameters.FlashStartAddressBank2, NumUserPages, PageSize, dictionary, FpgaApiMb3V03, Stm32U5Parameters, Stm32U5Data);
+            McuFlashBank2 = new AlgoStm32U5Flash("Main memory Bank 2", Stm32U5Parameters.FlashStartAddressBank2, NumUserPages, PageSize, regionFeature, FpgaApiMb3V03, Stm32U5Parameters, Stm32U5Data);
             MemoryRegions.Add(McuFlashBank2);
         }
 

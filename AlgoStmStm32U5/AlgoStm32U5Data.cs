@@ -94,7 +94,7 @@ namespace AlgoStmStm32U5
                 new Seq_FrameData { DataIn = 0x0, CtrlIn = 0x00000006, ShiftLength = 6 },
             };
 
-            int i = _api.Seq_AddSequence(sequence);
+            int sequenceIndex = _api.Seq_AddSequence(sequence);
 
             Stopwatch timeOut = new Stopwatch();
             timeOut.Start();
@@ -104,10 +104,10 @@ namespace AlgoStmStm32U5
             // last read value is returned, which may be 0 or all ones.
             do
             {
-                _api.Seq_RunSequence(i, true);
+                _api.Seq_RunSequence(sequenceIndex, true);
                 // Only the third frame, index 2, is 32 bits long, and it is the frame read back as
                 // the ID.
-                id = _api.Seq_GetDataOut(i, 2);
+                id = _api.Seq_GetDataOut(sequenceIndex, 2);
                 if ((id != 0) && (id != 0xffffffff))
                 {
                     Logger.Info("JTAG - ID = 0x{0:X8}", id);  // unit testing need access to ID

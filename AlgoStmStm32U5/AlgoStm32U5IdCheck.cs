@@ -77,7 +77,7 @@ namespace AlgoStmStm32U5
             // By default only the 12-bit DEV_ID is compared.
             uint di_part_mask = 0xFFF;
             uint mcuID = _params.McuId;
-            string mcuRevId = " MCUID: DEV_ID Error - Expected:";
+            string mcuIdErrorText = " MCUID: DEV_ID Error - Expected:";
 
             if (CheckRevId)
             {
@@ -87,13 +87,13 @@ namespace AlgoStmStm32U5
                 // McuRefId is shifted left by 16 before the cast, so the whole ushort lands in the
                 // upper half.
                 mcuID = mcuID + (uint)(McuRefId << 16);
-                mcuRevId = " MCUID: DEV_ID or REV_ID Error - Expected:";
+                mcuIdErrorText = " MCUID: DEV_ID or REV_ID Error - Expected:";
             }
 
             // SWD_CompareMemSet returns true on a mismatch, and so does every comparison below.
             if (_params.AlgoSwdDesign32U5.SWD_CompareMemSet(0xE0044000, mcuID, di_part_mask, 0) == true)
             {
-                throw new ViperException(ErrorCodes.SWD_ERROR_COMPARE, String.Format("{0} 0x{1:X8}", mcuRevId, mcuID));
+                throw new ViperException(ErrorCodes.SWD_ERROR_COMPARE, String.Format("{0} 0x{1:X8}", mcuIdErrorText, mcuID));
             }
             if (_params.AlgoSwdDesign32U5.SWD_CompareMemSet(0x0BFA07A0, _params.McuFlashSize, AlgoStm32U5IdCheck.DI_FLASH_SIZE_MASK, 0) == true)
             {
